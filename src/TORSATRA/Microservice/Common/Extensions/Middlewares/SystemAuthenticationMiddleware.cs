@@ -25,7 +25,7 @@ public class SystemAuthenticationMiddleware
     {
         // bool.Parse throws if the setting is missing or not "true"/"false".
         if(bool.Parse(configuration["UseSystemAuthentication"]))
-            await sessionService.VerifySystemToken();
+            await sessionService.ReadSystemToken();
         await _next(context);
     }
 }

@@ -1,5 +1,5 @@
 using TORSATRA.Microservice.Common.Helpers.MicroserviceHelpers;
-using TORSATRA.Microservice.Common.Helpers.ProxyAdvancedExtensionHelpers;
+using TORSATRA.Microservice.Common.Helpers.HttpRequestMessageHelpers;
 using TORSATRA.Microservice.Common.Models.DTOs;
 using TORSATRA.Microservice.Identity.Models;
 using Microsoft.Extensions.Configuration;
@@ -50,7 +50,7 @@ namespace TORSATRA.Microservice.Common.Services.BackgroundServices
                         Domain = applcationUrls.Length > 0 ? applcationUrls[0] : null
                     };
 
-                    HttpRequestMessage requestMessage = await ProxyAdvancedExtensionHelper.CreateHttpRequestMessage(HttpMethod.Post, url, payload);
+                    HttpRequestMessage requestMessage = await ProxyAdvancedExtensionHelper.CreateHttpRequestMessage(HttpMethod.Post, url, payload, "application/json", null);
                     // Throws if SystemTokenLifeTime is missing or not an integer.
                     await requestMessage.SendAsync(new SystemValueDto(), _configuration["SystemEncryptKey"], _configuration["SystemEncryptIV"], int.Parse(_configuration["SystemTokenLifeTime"]));
                 }

@@ -7,9 +7,9 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Newtonsoft.Json;
 using PluralizeService.Core;
 
-namespace APIGateway.Helpers.LogHelpers
+namespace TORSATRA.Microservice.Common.Helpers.WebApplicationHelpers
 {
-    public static class LogHelper
+    public static class LoggingHelper
     {
         /// <summary>
         /// Returns the create DTO typed as AppLogDto.

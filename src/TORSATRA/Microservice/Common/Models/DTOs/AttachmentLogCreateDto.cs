@@ -1,0 +1,6 @@
+namespace TORSATRA.Microservice.Common.Models.DTOs
+{
+    public class AttachmentLogCreateDto : AttachmentLogDto
+    {
+    }
+}
