@@ -29,12 +29,15 @@ namespace APIGateway.Helpers
             {
                 if (request.Body != null)
                 {
-                    using (var reader = new StreamReader(request.Body))
+                    // Buffered and rewound, so the form below can still be read from the body.
+                    request.EnableBuffering();
+                    using (var reader = new StreamReader(request.Body, leaveOpen: true))
                     {
                         errorLog.Body = await reader.ReadToEndAsync();
                     }
+                    request.Body.Position = 0;
                 }
-                if (request.ContentType != null && request.ContentType == "multipart/form-data")
+                if (request.ContentType != null && request.ContentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
                 {
                     if (request.Form.Count > 0)
                     {

@@ -94,7 +94,7 @@ namespace Utilities.Helpers.MappingHelpers
 
                     if (enumerator == null || tempList == null) continue;
 
-                    if (collectionItemType.IsCustomObject())
+                    if (collectionItemType.IsCustomObjectType())
                         while (enumerator.MoveNext())
                         {
                             var mappingObjectInstance = Activator.CreateInstance(destinationInfo.PropertyType.GetGenericArguments()[0]);
