@@ -72,9 +72,11 @@ public class RequestLogTests
     }
 
     [Fact]
-    public async Task AppLog_CapturesBodyAndHeaders_AndLeavesTheBodyReadable()
+    public async Task AppLog_CapturesBodyAndMaskedHeaders_AndLeavesTheBodyReadable()
     {
         var context = JsonContext("POST", "{\"id\":1}");
+        context.Request.Headers["authorization"] = "Bearer secret";
+        context.Request.Headers.Cookie = "session=secret";
 
         var log = (AppLogCreateDto)await LoggingHelper.CreateAppLog(context);
 
@@ -82,6 +84,8 @@ public class RequestLogTests
         Assert.Equal("POST", log.Method);
         Assert.Equal("{\"id\":1}", log.Body);
         Assert.Contains("\"X-Trace\":[\"t1\"]", log.HeaderString);
+        Assert.DoesNotContain("secret", log.HeaderString);
+        Assert.Contains("\"Cookie\":[\"***\"]", log.HeaderString);
         Assert.Equal("{\"id\":1}", await new StreamReader(context.Request.Body).ReadToEndAsync());
     }
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using TORSATRA.Microservice.Common.Models.DTOs;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using PluralizeService.Core;
 
@@ -59,7 +60,10 @@ namespace TORSATRA.Microservice.Common.Helpers.WebApplicationHelpers
                     errorLog.FormDataString = JsonConvert.SerializeObject(request.Form);
                 }
             }
-            errorLog.HeaderString = JsonConvert.SerializeObject(request.Headers);
+            // Authorization and Cookie are masked, in any case, as in the gateway's error log.
+            errorLog.HeaderString = JsonConvert.SerializeObject(request.Headers.ToDictionary(header => header.Key, header =>
+                string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(header.Key, "Cookie", StringComparison.OrdinalIgnoreCase) ? new StringValues("***") : header.Value));
             return errorLog;
         }
     }
