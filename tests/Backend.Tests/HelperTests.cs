@@ -75,6 +75,8 @@ public class HelperTests
         Assert.False("".IsValidPhone());
         Assert.True("+84912345678".IsValidVietnamPhone());
         Assert.False("0112345678".IsValidVietnamPhone());
+        Assert.False("10912345678".IsValidVietnamPhone());
+        Assert.False("0912345678 ext".IsValidVietnamPhone());
         Assert.True(Guid.NewGuid().ToString().IsValidId());
         Assert.True("Abcdef1!".IsValidPassword());
         Assert.False("abcdefg1!".IsValidPassword());

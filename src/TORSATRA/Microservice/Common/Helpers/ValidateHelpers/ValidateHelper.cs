@@ -141,9 +141,9 @@ public static class ValidateHelper
     public static bool IsValidVietnamPhone(this string phone)
     {
         if (phone.IsNullOrEmpty()) return false;
-        // Without ^ the pattern may match anywhere, so digits after a leading prefix still pass;
-        // "0912345678" matches as 0 + 9 + 12 + 3456789, ten digits in total.
-        Regex regex =  new Regex(@"(?:\+84|0084|0)[235789][0-9]{1,2}[0-9]{7}(?:[^\d]+|$)");
+        // The whole string must be the number: "0912345678" matches as 0 + 9 + 1 + 2345678, ten
+        // digits in total.
+        Regex regex =  new Regex(@"^(?:\+84|0084|0)[235789][0-9]{1,2}[0-9]{7}$");
         return regex.IsMatch(phone);
     }
 
