@@ -33,13 +33,15 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task Envelope_WrapsDataNoContentNotFoundAndErrors_AndLeavesIgnoredRoutesAlone()
+    public async Task Envelope_WrapsDataOfEveryStatusNoContentAndErrors_AndLeavesIgnoredRoutesAlone()
     {
         await using var app = await Hosts.StartAsync(app =>
         {
             app.UseMiddleware<ResponseDataFormatMiddleware>();
             app.MapGet("/json", () => new { Id = 1 });
             app.MapGet("/empty", () => Results.NoContent());
+            app.MapPost("/orders", () => Results.Created("/orders/7", new { Id = 7 }));
+            app.MapPost("/invalid", () => Results.BadRequest(new { Name = "required" }));
             app.MapGet("/taken", object () => throw new AppException(HttpStatusCode.Conflict, "ORDER_TAKEN", "A1"));
             app.MapGet("/boom", object () => throw new InvalidOperationException("boom"));
             app.MapGet("/raw", [IgnoreResponseDataFormat] () => "plain");
@@ -54,6 +56,18 @@ public class ServiceTests
         var empty = await client.GetAsync("/empty");
         Assert.Equal(HttpStatusCode.OK, empty.StatusCode);
         Assert.Equal("COMMON_NO_CONTENT", (string?)(await empty.Envelope())["messageCode"]);
+
+        var created = await client.PostAsync("/orders", null);
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var createdEnvelope = await created.Envelope();
+        Assert.Equal("COMMON_CREATED", (string?)createdEnvelope["messageCode"]);
+        Assert.Equal(7, (int)createdEnvelope["data"]!["id"]!);
+
+        var invalid = await client.PostAsync("/invalid", null);
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+        var invalidEnvelope = await invalid.Envelope();
+        Assert.Equal("COMMON_BAD_REQUEST", (string?)invalidEnvelope["messageCode"]);
+        Assert.Equal("required", (string?)invalidEnvelope["data"]!["name"]);
 
         var missing = await client.GetAsync("/missing");
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);

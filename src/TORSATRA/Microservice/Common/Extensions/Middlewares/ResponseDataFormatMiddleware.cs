@@ -1,5 +1,7 @@
 namespace TORSATRA.Microservice.Common.Extensions.Middlewares
 {
+    using System.Net;
+
     using TORSATRA.Microservice.Common.Attributes;
     using TORSATRA.Microservice.Common.Exceptions;
     using TORSATRA.Microservice.Common.Helpers.SessionHelpers;
@@ -52,11 +54,13 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
 
                     object response;
 
-                    // Only 200 and 204 count as success. Any other status keeps its code and gets
-                    // message code COMMON_NOT_FOUND, and its body is replaced.
-                    if (context.Response.StatusCode == 200)
+                    // Every status but 204 keeps its code and its body. 200 gets message code
+                    // COMMON_SUCCESS, any other one a code named after the status, e.g.
+                    // COMMON_CREATED for 201, COMMON_BAD_REQUEST for 400 or COMMON_NOT_FOUND for 404.
+                    if (context.Response.StatusCode != 204)
                     {
-                        context.Response.StatusCode = 200;
+                        var messageCode = context.Response.StatusCode == 200 ? "COMMON_SUCCESS" : "COMMON_" +
+                            new SnakeCaseNamingStrategy().GetPropertyName(((HttpStatusCode)context.Response.StatusCode).ToString(), false).ToUpperInvariant();
 
                         // Rewinds the buffer, whose position is at the end after the downstream
                         // writes.
@@ -75,14 +79,14 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
                             else
                                 data = bodyText;
 
-                            response = CreateDataResponse(200, "COMMON_SUCCESS", data);
+                            response = CreateDataResponse(context.Response.StatusCode, messageCode, data);
                         }
                         else
                         {
-                            response = CreateResponse(200, "COMMON_SUCCESS");
+                            response = CreateResponse(context.Response.StatusCode, messageCode);
                         }
                     }
-                    else if (context.Response.StatusCode == 204)
+                    else
                     {
                         // A 204 response may not carry a body, so it becomes 200 in order to send
                         // the envelope.
@@ -90,8 +94,6 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
 
                         response = CreateDataResponse(200, "COMMON_NO_CONTENT", null);
                     }
-                    else
-                        response = CreateResponse(context.Response.StatusCode, "COMMON_NOT_FOUND");
 
                     await ModifyResponseAsync(context.Response, response);
 
