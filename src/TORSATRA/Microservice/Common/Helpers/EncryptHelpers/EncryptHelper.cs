@@ -99,12 +99,9 @@ namespace TORSATRA.Microservice.Common.Helpers.EncryptHelpers
             // The IV must be exactly 16 bytes in UTF-8, the AES block size, or the setter throws.
             aes.IV = Encoding.UTF8.GetBytes(iv);
 
-            ICryptoTransform cryptoTransform;
-
-            if (cryptoTransformType == BaseConst.CryptoTransformType.Encrypt)
-                cryptoTransform = aes.CreateEncryptor(aes.Key, aes.IV);
-            else
-                cryptoTransform = aes.CreateDecryptor(aes.Key, aes.IV);
+            using ICryptoTransform cryptoTransform = cryptoTransformType == BaseConst.CryptoTransformType.Encrypt
+                ? aes.CreateEncryptor(aes.Key, aes.IV)
+                : aes.CreateDecryptor(aes.Key, aes.IV);
 
             using MemoryStream memoryStream = new ();
             using CryptoStream cryptoStream = new (memoryStream, cryptoTransform, CryptoStreamMode.Write);

@@ -61,7 +61,7 @@ public static class ProxyAdvancedExtensionHelper
 		// Handle content for POST and PUT methods
 		if (method == HttpMethod.Post || (method == HttpMethod.Put && data != null))
 		{
-			if (contentType == "multipart/form-data")
+			if (contentType == "multipart/form-data" && data != null)
 			{
 				var multipartContent = new MultipartFormDataContent();
 				var propertyInfos = data.GetType().GetProperties();
