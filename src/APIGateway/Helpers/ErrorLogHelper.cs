@@ -1,3 +1,4 @@
+using TORSATRA.Microservice.Common.Helpers.WebApplicationHelpers;
 using TORSATRA.Microservice.Common.Models.DTOs;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
@@ -76,8 +77,7 @@ namespace APIGateway.Helpers
                 dictionaryRequest.Key = item.Key;
                 // Header names are compared ignoring case, so "authorization" is masked too. The
                 // key is kept and only the value is replaced.
-                if (string.Equals(item.Key, "Authorization", StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(item.Key, "Cookie", StringComparison.OrdinalIgnoreCase))
+                if (LoggingHelper.IsMaskedHeader(item.Key))
                 {
                     dictionaryRequest.Value = "***";
                 }

@@ -60,11 +60,18 @@ namespace TORSATRA.Microservice.Common.Helpers.WebApplicationHelpers
                     errorLog.FormDataString = JsonConvert.SerializeObject(request.Form);
                 }
             }
-            // Authorization and Cookie are masked, in any case, as in the gateway's error log.
             errorLog.HeaderString = JsonConvert.SerializeObject(request.Headers.ToDictionary(header => header.Key, header =>
-                string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(header.Key, "Cookie", StringComparison.OrdinalIgnoreCase) ? new StringValues("***") : header.Value));
+                IsMaskedHeader(header.Key) ? new StringValues("***") : header.Value));
             return errorLog;
+        }
+
+        /// <summary>
+        /// Whether a header's value is logged as "***": Authorization and Cookie, in any case.
+        /// </summary>
+        public static bool IsMaskedHeader(string key)
+        {
+            return string.Equals(key, "Authorization", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(key, "Cookie", StringComparison.OrdinalIgnoreCase);
         }
     }
 }
