@@ -43,11 +43,11 @@ namespace TORSATRA.Microservice.Common.Services.BackgroundServices
 
                     // Throws when ASPNETCORE_URLS is unset; the catch only logs it. With several
                     // URLs, only the first is registered.
-                    string[] applcationUrls = Environment.GetEnvironmentVariable("ASPNETCORE_URLS").Split(";");
+                    string[] applicationUrls = Environment.GetEnvironmentVariable("ASPNETCORE_URLS").Split(";");
                     MicroserviceInfoDto payload = new()
                     {
                         Name = _configuration["ApplicationName"],
-                        Domain = applcationUrls.Length > 0 ? applcationUrls[0] : null
+                        Domain = applicationUrls.Length > 0 ? applicationUrls[0] : null
                     };
 
                     HttpRequestMessage requestMessage = await ProxyAdvancedExtensionHelper.CreateHttpRequestMessage(HttpMethod.Post, url, payload, "application/json", null);
