@@ -83,13 +83,10 @@ namespace Utilities.Helpers.MappingHelpers
                     // The destination's first generic argument, such as AddressDto for
                     // List<AddressDto>, sets the item type of the rebuilt list.
                     Type? collectionItemType = destinationInfo.PropertyType.GetGenericArguments()[0];
-                    var list = typeof(List<>);
                     if (collectionItemType == null) continue;
-                    Type[] listGenericTypeArgs = { collectionItemType };
-                    var constructedList = list.MakeGenericType(listGenericTypeArgs);
 
-                    var tempList = (IList?)Activator.CreateInstance(constructedList);
-                    IEnumerator? enumerator = (IEnumerator)((IEnumerable)sourceInfo.GetValue(source, null))?.GetEnumerator()!;
+                    var tempList = (IList?)Activator.CreateInstance(typeof(List<>).MakeGenericType(collectionItemType));
+                    IEnumerator? enumerator = ((IEnumerable)value).GetEnumerator();
 
 
                     if (enumerator == null || tempList == null) continue;
@@ -97,7 +94,7 @@ namespace Utilities.Helpers.MappingHelpers
                     if (collectionItemType.IsCustomObjectType())
                         while (enumerator.MoveNext())
                         {
-                            var mappingObjectInstance = Activator.CreateInstance(destinationInfo.PropertyType.GetGenericArguments()[0]);
+                            var mappingObjectInstance = Activator.CreateInstance(collectionItemType);
                             if (mappingObjectInstance == null)
                             {
                                 continue;
@@ -107,7 +104,6 @@ namespace Utilities.Helpers.MappingHelpers
 
                     // The new list replaces the destination's collection instead of adding to it.
                     destinationInfo.SetValue(destination, tempList);
-                    enumerator = null;
                 }
                 else if (destinationInfo.PropertyType.IsCustomObjectType() && sourceInfo.PropertyType.IsCustomObjectType())
                 {
