@@ -38,7 +38,7 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
                 if (exception is not AppException)
                 {
                     errorLog.Message = exception.Message;
-                    errorLog.StatusCode = 500;
+                    errorLog.StatusCode = StatusCodes.Status500InternalServerError;
                     // The code is the local time formatted with ErrorCodeTemplate. The same value
                     // goes into the log, the sent entry and the thrown exception, so a code seen
                     // by a client can be matched to the log.
@@ -61,7 +61,7 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
                         var internalErrorLog = await LoggingHelper.CreateAppLog(context);
             
                         internalErrorLog.Message = internalException.Message;
-                        internalErrorLog.StatusCode = 500;
+                        internalErrorLog.StatusCode = StatusCodes.Status500InternalServerError;
                         internalErrorLog.Code = DateTime.Now.ToString(configuration["ErrorCodeTemplate"]);
 
                         logger.LogError(internalException, JsonConvert.SerializeObject(internalErrorLog));

@@ -57,9 +57,9 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
                     // Every status but 204 keeps its code and its body. 200 gets message code
                     // COMMON_SUCCESS, any other one a code named after the status, e.g.
                     // COMMON_CREATED for 201, COMMON_BAD_REQUEST for 400 or COMMON_NOT_FOUND for 404.
-                    if (context.Response.StatusCode != 204)
+                    if (context.Response.StatusCode != StatusCodes.Status204NoContent)
                     {
-                        var messageCode = context.Response.StatusCode == 200 ? "COMMON_SUCCESS" : "COMMON_" +
+                        var messageCode = context.Response.StatusCode == StatusCodes.Status200OK ? "COMMON_SUCCESS" : "COMMON_" +
                             new SnakeCaseNamingStrategy().GetPropertyName(((HttpStatusCode)context.Response.StatusCode).ToString(), false).ToUpperInvariant();
 
                         // Rewinds the buffer, whose position is at the end after the downstream
@@ -90,9 +90,9 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
                     {
                         // A 204 response may not carry a body, so it becomes 200 in order to send
                         // the envelope.
-                        context.Response.StatusCode = 200;
+                        context.Response.StatusCode = StatusCodes.Status200OK;
 
-                        response = CreateDataResponse(200, "COMMON_NO_CONTENT", null);
+                        response = CreateDataResponse(StatusCodes.Status200OK, "COMMON_NO_CONTENT", null);
                     }
 
                     await ModifyResponseAsync(context.Response, response);
@@ -143,9 +143,9 @@ namespace TORSATRA.Microservice.Common.Extensions.Middlewares
                     }
                     else
                     {
-                        context.Response.StatusCode = 500;
+                        context.Response.StatusCode = StatusCodes.Status500InternalServerError;
 
-                        var responseEx = CreateResponse(500, "COMMON_INTERNAL_SERVER_ERROR", ex.Message);
+                        var responseEx = CreateResponse(StatusCodes.Status500InternalServerError, "COMMON_INTERNAL_SERVER_ERROR", ex.Message);
 
                         context.Response.Body = originalBody;
                         context.Response.ContentType = "application/json";
