@@ -28,7 +28,7 @@ public static class ValidateHelper
     {
         // Any object whose ToString() returns an empty string also counts as empty, so an empty
         // StringBuilder is treated as empty while a boxed 0 is not.
-        return !(obj is not null && obj != DBNull.Value) || obj.ToString() == string.Empty;
+        return obj is null || obj == DBNull.Value || obj.ToString() == string.Empty;
     }
     
     /// <summary>
